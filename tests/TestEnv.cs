@@ -18,7 +18,6 @@ public class TestEnv
         State = Path.Combine(Path.GetTempPath(), "swifttune-test-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(State);
         string root = Path.GetFullPath(Path.Combine(TestContext.CurrentContext.TestDirectory, "../../../.."));
-        Environment.SetEnvironmentVariable("HOME", State);
         Environment.SetEnvironmentVariable("SWIFTTUNE_STATE", State);
         Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(State, "registry"));
         Environment.SetEnvironmentVariable("PATH", Path.Combine(root, "stubs/bin") + ":" + Environment.GetEnvironmentVariable("PATH"));
