@@ -63,6 +63,15 @@ public class TweakTests
     }
 
     [Test]
+    public void EveryRecommendedItemTurnsOnAndBackOff()
+    {
+        Seed.Dword(Registry.LocalMachine, "SYSTEM\\CurrentControlSet\\Services\\DiagTrack", "Start", 2);
+        Seed.Dword(Registry.LocalMachine, "SYSTEM\\CurrentControlSet\\Services\\dmwappushservice", "Start", 3);
+        foreach (Tweak t in Tweak.All) if (t.Recommended) Assert.IsTrue(t.Set(true) && t.Get(), t.Name + " " + Sys.LastError);
+        foreach (Tweak t in Tweak.All) if (t.Recommended) Assert.IsTrue(t.Set(false) && !t.Get(), t.Name + " " + Sys.LastError);
+    }
+
+    [Test]
     public void PageAppliesOnlyPendingRowsAndReportsTheCount()
     {
         Tweak t = Seed.Tweak("关闭广告 ID");
