@@ -40,6 +40,7 @@ public class OverviewTests
     [Test]
     public void CleanTempDeletesTheTempFilesAndReportsTheFreedSize()
     {
+        foreach (string x in Directory.GetFiles(Path.GetTempPath())) File.Delete(x);
         string a = Path.Combine(Path.GetTempPath(), "a.tmp"), b = Path.Combine(Path.GetTempPath(), "b.log");
         File.WriteAllBytes(a, new byte[3072]); File.WriteAllBytes(b, new byte[2048]);
         using (var f = new MainForm(0))
