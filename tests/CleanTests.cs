@@ -13,7 +13,7 @@ public class CleanTests
         return null;
     }
 
-    static string Size(CleanPage p, string name) { return ((Label)Item(p, name).GetType().GetField("Size").GetValue(Item(p, name))).Text; }
+    static string Size(CleanPage p, string name) { object it = Item(p, name); return ((Label)it.GetType().GetField("Size").GetValue(it)).Text; }
 
     static void Bytes(string path, int n) { Directory.CreateDirectory(Path.GetDirectoryName(path)); File.WriteAllBytes(path, new byte[n]); }
 

@@ -21,10 +21,10 @@ public class SoftTests
     [Test]
     public void ReadsVersionsFromTheThreeUninstallKeysFiltersAndOpensTheSite()
     {
-        const string u = "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Uninstall";
+        const string u = "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Uninstall", wow = "SOFTWARE\\WOW6432Node\\Microsoft\\Windows\\CurrentVersion\\Uninstall", user = "Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall";
         Uninstall(Registry.LocalMachine, u, "chrome", "Google Chrome", "120.0");
-        Uninstall(Registry.LocalMachine, "SOFTWARE\\WOW6432Node\\Microsoft\\Windows\\CurrentVersion\\Uninstall", "wxwork", "企业微信", "4.1");
-        Uninstall(Registry.CurrentUser, "Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall", "wxim", "微信输入法", "1.2");
+        Uninstall(Registry.LocalMachine, wow, "wxwork", "企业微信", "4.1");
+        Uninstall(Registry.CurrentUser, user, "wxim", "微信输入法", "1.2");
         try
         {
             using (var f = new MainForm(5))
@@ -48,8 +48,8 @@ public class SoftTests
         finally
         {
             Registry.LocalMachine.DeleteSubKeyTree(u + "\\chrome");
-            Registry.LocalMachine.DeleteSubKeyTree("SOFTWARE\\WOW6432Node\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\wxwork");
-            Registry.CurrentUser.DeleteSubKeyTree("Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\wxim");
+            Registry.LocalMachine.DeleteSubKeyTree(wow + "\\wxwork");
+            Registry.CurrentUser.DeleteSubKeyTree(user + "\\wxim");
         }
     }
 }
