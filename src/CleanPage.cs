@@ -113,9 +113,8 @@ namespace SwiftTune
                     if (it.Name == "缩略图与图标缓存" || it.Name == "DirectX 着色器缓存") {
                         long b2 = 0; int f2 = 0;
                         try {
-                            // The thumbnail/icon category counts only *.db files, while the shader
-                            // cache counts every file.
-                            string[] kinds = it.Name == "缩略图与图标缓存" ? new string[] { "*.db" } : new string[] { "*" };
+                            // Both categories count every file, as Clean deletes them all.
+                            string[] kinds = new string[] { "*" };
                             foreach (string k in kinds) {
                                 if (it.Paths.Length == 0) break;
                                 DirectoryInfo dir = new DirectoryInfo(it.Paths[0]);

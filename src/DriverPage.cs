@@ -157,12 +157,12 @@ namespace SwiftTune {
             }
             // 主板（品牌）
             foreach (string raw in Query("SELECT Manufacturer,Product FROM Win32_BaseBoard")) {
-                // Query returns board rows as manufacturer, a '|' separator, then product. The
-                // separator is only treated as such when it is not the first character. A row with
-                // no separator is taken whole as the manufacturer.
+                // Query returns board rows as manufacturer, a '|' separator, then product; an empty
+                // manufacturer leaves the separator first. A row with no separator is taken whole
+                // as the manufacturer.
                 int sep = raw.IndexOf('|');
-                string mk = sep > 0 ? raw.Substring(0, sep) : raw;
-                string pr = sep > 0 ? raw.Substring(sep + 1) : "";
+                string mk = sep >= 0 ? raw.Substring(0, sep) : raw;
+                string pr = sep >= 0 ? raw.Substring(sep + 1) : "";
                 string full = (mk + " " + pr).Trim();
                 if (full.Length == 0) continue;
                 // The brand is looked up on manufacturer plus product, so a brand word in either

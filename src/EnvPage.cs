@@ -312,7 +312,8 @@ namespace SwiftTune
                     err = ex.Message;
                     Sys.Log("环境修复 [" + t.Name + "] 失败：" + ex.Message);
                 }
-                UiOn(row, delegate
+                // 行可能已被重新检测换掉（已释放），收尾挂在页面上，busy 才一定会复位
+                UiOn(this, delegate
                 {
                     busy = false;
                     row.ResetButton();
@@ -365,7 +366,7 @@ namespace SwiftTune
             req.AllowAutoRedirect = true;
             using (HttpWebResponse resp = (HttpWebResponse)req.GetResponse())
             using (Stream input = resp.GetResponseStream())
-            using (FileStream output = new FileStream(dest, FileMode.Create, FileAccess.Write))
+            using (FileStream output = new FileStream(dest + ".part", FileMode.Create, FileAccess.Write))
             {
                 long total = resp.ContentLength;
                 long got = 0;
@@ -382,7 +383,12 @@ namespace SwiftTune
                         if (p != lastPct) { lastPct = p; pct(p); }
                     }
                 }
+                // 断线时连接可能只是提前结束、不报错：不够 Content-Length 就算下载失败
+                if (total > 0 && got < total) throw new IOException("下载不完整：" + got + " / " + total + " 字节");
             }
+            // 下完整了才换成正式文件名，半截的只留在 .part 里，下次照样重下
+            if (File.Exists(dest)) File.Delete(dest);
+            File.Move(dest + ".part", dest);
         }
 
         private static int RunExe(string file, string args)

@@ -290,7 +290,10 @@ namespace SwiftTune
                                 var it = new Item();
                                 it.Name = vn;
                                 it.Hive = hiveName; it.Key = k; it.ValueName = vn;
-                                it.Data = raw.ToString();
+                                // Multi-string values keep their strings joined by \0 and binary values
+                                // their bytes in Base64, so the backup line holds the data itself.
+                                it.Data = raw is string[] ? string.Join("\0", (string[])raw)
+                                        : raw is byte[] ? Convert.ToBase64String((byte[])raw) : raw.ToString();
                                 // The value type is kept so Enable can write the data back with
                                 // the same kind, for example ExpandString instead of String.
                                 it.Kind = (int)key.GetValueKind(vn);
@@ -483,14 +486,14 @@ namespace SwiftTune
                 {
                     // DeleteValue with false does not throw when the value is already gone.
                     if (key == null) { Sys.LastError = "打不开注册表键"; return false; }
+                    // 写一行备份
+                    string line = it.Hive + "\t" + it.Key + "\t" + it.ValueName + "\t" + it.Kind + "\t" + it.Data + "\n";
+                    // Appending keeps the lines of values disabled earlier; the line is written
+                    // before the value is deleted, so a failed write leaves the value in place.
+                    File.AppendAllText(BackupFile, line, System.Text.Encoding.UTF8);
                     // 原值记下来，开的时候还原
                     key.DeleteValue(it.ValueName, false);
                 }
-                // 写一行备份
-                string line = it.Hive + "\t" + it.Key + "\t" + it.ValueName + "\t" + it.Kind + "\t" + it.Data + "\n";
-                // Appending keeps the lines of values disabled earlier; the line is written only
-                // after the value has been deleted.
-                File.AppendAllText(BackupFile, line, System.Text.Encoding.UTF8);
                 return true;
             }
             catch (Exception ex) { Sys.LastError = ex.Message; return false; }
@@ -523,11 +526,15 @@ namespace SwiftTune
                     // CreateSubKey makes the key again if it was removed after the value was
                     // disabled.
                     if (key == null) { Sys.LastError = "打不开注册表键"; return false; }
-                    key.SetValue(it.ValueName, it.Data, (RegistryValueKind)it.Kind);
+                    object data = it.Data;
+                    if (it.Kind == (int)RegistryValueKind.MultiString) data = it.Data.Split('\0');
+                    else if (it.Kind == (int)RegistryValueKind.Binary) data = Convert.FromBase64String(it.Data);
+                    key.SetValue(it.ValueName, data, (RegistryValueKind)it.Kind);
+                    // Runs only after SetValue succeeds, so a failed restore keeps its backup line
+                    // and the item still shows as disabled; a backup file that cannot be rewritten
+                    // takes the value out again, so the item is not listed twice.
+                    if (!RemoveBackupLine(it)) { key.DeleteValue(it.ValueName, false); return false; }
                 }
-                // Runs only after SetValue succeeds, so a failed restore keeps its backup line and
-                // the item still shows as disabled.
-                RemoveBackupLine(it);
                 return true;
             }
             catch (Exception ex) { Sys.LastError = ex.Message; return false; }
@@ -535,13 +542,14 @@ namespace SwiftTune
 
         /// <summary>
         /// Rewrites the backup file without any line whose hive, key and value name match, so
-        /// duplicate lines for one value are all removed; blank lines are dropped too.
+        /// duplicate lines for one value are all removed; blank lines are dropped too. A failure
+        /// leaves its message in Sys.LastError and gives false.
         /// </summary>
-        static void RemoveBackupLine(Item it)
+        static bool RemoveBackupLine(Item it)
         {
             try
             {
-                if (!File.Exists(BackupFile)) return;
+                if (!File.Exists(BackupFile)) return true;
                 var keep = new List<string>();
                 foreach (string line in File.ReadAllLines(BackupFile))
                 {
@@ -551,8 +559,9 @@ namespace SwiftTune
                     keep.Add(line);
                 }
                 File.WriteAllLines(BackupFile, keep, System.Text.Encoding.UTF8);
+                return true;
             }
-            catch { }
+            catch (Exception ex) { Sys.LastError = ex.Message; return false; }
         }
 
         /// <summary>

@@ -74,13 +74,15 @@ namespace SwiftTune
                     RedirectStandardError = true,
                     WorkingDirectory = Environment.GetFolderPath(Environment.SpecialFolder.System)
                 };
-                var p = Process.Start(psi);
-                string s = p.StandardOutput.ReadToEnd();
-                // ReadToEnd has already blocked until the output stream closed; this wait of up to
-                // 15 seconds covers the exit itself, and the output is returned whether or not the
-                // process finished.
-                p.WaitForExit(15000);
-                return s;
+                using (var p = Process.Start(psi))
+                {
+                    string s = p.StandardOutput.ReadToEnd();
+                    // ReadToEnd has already blocked until the output stream closed; this wait of up to
+                    // 15 seconds covers the exit itself, and the output is returned whether or not the
+                    // process finished.
+                    p.WaitForExit(15000);
+                    return s;
+                }
             }
             catch { return ""; }
         }

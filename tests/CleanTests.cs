@@ -38,7 +38,7 @@ public class CleanTests
             f.Clean.Scan();
             Scanned(f.Clean);
             Assert.AreEqual("3 KB / 2 个", Size(f.Clean, "用户临时文件"));
-            Assert.AreEqual("2 KB / 1 个", Size(f.Clean, "缩略图与图标缓存"));
+            Assert.AreEqual("7 KB / 2 个", Size(f.Clean, "缩略图与图标缓存"));
             Assert.AreEqual("100 B / 1 个", Size(f.Clean, "DirectX 着色器缓存"));
             Assert.AreEqual("空", Size(f.Clean, "Windows 更新缓存"));
 

@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Windows.Forms;
 using Microsoft.Win32;
 using NUnit.Framework;
@@ -50,6 +52,31 @@ public class EnvTests
                 Seed.Click(dx, "安装");
                 Seed.Until(delegate { return State(dx) == "失败"; });
                 StringAssert.StartsWith("DirectX 9.0c 运行库 失败：", Seed.Status(f));
+
+                // A download cut off after 600 KB of 2 MB leaves no installer to be reused next time.
+                var server = new TcpListener(IPAddress.Loopback, 0);
+                server.Start();
+                server.BeginAcceptTcpClient(delegate(IAsyncResult ar)
+                {
+                    using (TcpClient c = server.EndAcceptTcpClient(ar))
+                    {
+                        NetworkStream s = c.GetStream();
+                        s.Read(new byte[4096], 0, 4096);
+                        byte[] head = System.Text.Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: 2000000\r\n\r\n");
+                        s.Write(head, 0, head.Length);
+                        s.Write(new byte[600 * 1024], 0, 600 * 1024);
+                    }
+                }, null);
+                dx.T.Url = "http://127.0.0.1:" + ((IPEndPoint)server.LocalEndpoint).Port + "/directx.exe";
+                Seed.Click(dx, "安装");
+                Seed.Until(delegate { return State(dx) == "失败"; });
+                server.Stop();
+                Assert.IsFalse(File.Exists(Path.Combine(Path.GetTempPath(), "SwiftTune/" + dx.T.FileName)));
+
+                // A repair that ends after its row was rebuilt by a re-detect frees the page for the next one.
+                Seed.Click(Row(f.Env, "扫描并修复系统文件"), "执行");
+                f.Env.Reload();
+                Seed.Until(delegate { return Seed.Status(f) == "扫描并修复系统文件（SFC） 已执行完成，建议重启后再看效果"; });
             }
         }
         finally

@@ -77,6 +77,20 @@ public class StartupTests
             }
             StringAssert.DoesNotContain("\tToggle\t", Backup());
             Assert.IsTrue(Row(f.Startup, "Toggle").It.Enabled);
+
+            // Multi-string and binary values come back with their data, not only their type.
+            using (var k = Registry.CurrentUser.CreateSubKey(Run))
+            {
+                k.SetValue("Multi", new[] { "m.exe", "-tray" }, RegistryValueKind.MultiString);
+                k.SetValue("Bin", new byte[] { 1, 2, 255 }, RegistryValueKind.Binary);
+            }
+            f.Startup.ActivatePage();
+            foreach (string n in new[] { "Multi", "Bin", "Multi", "Bin" }) Row(f.Startup, n).Sw.SetOn(!Row(f.Startup, n).It.Enabled, true);
+            using (var k = Registry.CurrentUser.OpenSubKey(Run))
+            {
+                CollectionAssert.AreEqual(new[] { "m.exe", "-tray" }, (string[])k.GetValue("Multi"));
+                CollectionAssert.AreEqual(new byte[] { 1, 2, 255 }, (byte[])k.GetValue("Bin"));
+            }
         }
     }
 
@@ -92,6 +106,19 @@ public class StartupTests
             Assert.AreEqual("操作失败：Lost —— 打不开注册表键", Seed.Status(f));
             Assert.AreEqual("", Sys.LastError);
             StringAssert.DoesNotContain("\tLost\t", Backup());
+
+            // When the backup line cannot be written, the value stays where it was.
+            using (var k = Registry.CurrentUser.CreateSubKey(Run)) k.SetValue("Stay", "stay.exe");
+            string p = Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData), "SwiftTune/startup_disabled.tsv");
+            string before = Backup();
+            File.Delete(p);
+            Directory.CreateDirectory(p);
+            f.Startup.ActivatePage();
+            Row(f.Startup, "Stay").Sw.SetOn(false, true);
+            Directory.Delete(p);
+            File.WriteAllText(p, before);
+            StringAssert.StartsWith("操作失败：Stay", Seed.Status(f));
+            using (var k = Registry.CurrentUser.OpenSubKey(Run)) Assert.AreEqual("stay.exe", k.GetValue("Stay"));
         }
     }
 
