@@ -23,9 +23,14 @@ public class StartupTests
         return null;
     }
 
+    static string BackupPath()
+    {
+        return Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData), "SwiftTune/startup_disabled.tsv");
+    }
+
     static string Backup()
     {
-        string p = Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData), "SwiftTune/startup_disabled.tsv");
+        string p = BackupPath();
         return File.Exists(p) ? File.ReadAllText(p) : "";
     }
 
@@ -109,7 +114,7 @@ public class StartupTests
 
             // When the backup line cannot be written, the value stays where it was.
             using (var k = Registry.CurrentUser.CreateSubKey(Run)) k.SetValue("Stay", "stay.exe");
-            string p = Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData), "SwiftTune/startup_disabled.tsv");
+            string p = BackupPath();
             string before = Backup();
             File.Delete(p);
             Directory.CreateDirectory(p);
@@ -125,7 +130,7 @@ public class StartupTests
     [Test]
     public void ShortBackupLinesAreSkipped()
     {
-        string p = Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData), "SwiftTune/startup_disabled.tsv");
+        string p = BackupPath();
         Directory.CreateDirectory(Path.GetDirectoryName(p));
         File.AppendAllText(p, "HKCU\t" + Run + "\tBroken\n\nHKLM\t" + Run + "\tKept\t1\tkept.exe\n");
         using (var f = new MainForm(2))
