@@ -35,14 +35,14 @@ namespace SwiftTune
         /// as Mem sets it.
         /// </summary>
         [StructLayout(LayoutKind.Sequential)]
-        public struct MEMSTAT
+        public struct MEMORYSTATUSEX
         {
             public uint dwLength, dwMemoryLoad;
             public ulong ullTotalPhys, ullAvailPhys, ullTotalPageFile, ullAvailPageFile,
                 ullTotalVirtual, ullAvailVirtual, ullAvailExtendedVirtual;
         }
         [DllImport("kernel32.dll", SetLastError = true)]
-        private static extern bool GlobalMemoryStatusEx(ref MEMSTAT lpBuffer);
+        private static extern bool GlobalMemoryStatusEx(ref MEMORYSTATUSEX lpBuffer);
 
         /// <summary>
         /// Holds RamInfo's result after the first call, including the failure text, so WMI is
@@ -681,8 +681,8 @@ namespace SwiftTune
         {
             // dwLength must be set before the call; dwMemoryLoad is a whole percentage from 0 to
             // 100.
-            var m = new MEMSTAT();
-            m.dwLength = (uint)Marshal.SizeOf(typeof(MEMSTAT));
+            var m = new MEMORYSTATUSEX();
+            m.dwLength = (uint)Marshal.SizeOf(typeof(MEMORYSTATUSEX));
             GlobalMemoryStatusEx(ref m);
             usedPct = m.dwMemoryLoad;
             total = m.ullTotalPhys;
