@@ -121,7 +121,7 @@ namespace SwiftTune
                                 // Only the first path is enumerated, recursively; an unreadable
                                 // file is skipped and any enumeration error leaves the partial
                                 // totals.
-                                foreach (var fic in dir.EnumerateFiles(k, SearchOption.AllDirectories)) { try { b2 += fic.Length; f2++; } catch {} }
+                                foreach (var file in dir.EnumerateFiles(k, SearchOption.AllDirectories)) { try { b2 += file.Length; f2++; } catch {} }
                             }
                         } catch {}
                         // Replaces the DirSize result with the recursive count from this branch.
@@ -131,8 +131,8 @@ namespace SwiftTune
                 }
             }).ContinueWith(delegate(Task t) { analyzing = false;
                 // The grand total adds every category, checked or not.
-                long gran = 0; foreach (var it in items) { it.Size.Text = it.Files == 0 ? "空" : (Sys.Fmt(it.Bytes) + " / " + it.Files + " 个"); gran += it.Bytes; }
-                total.Text = "可清理总计 " + Sys.Fmt(gran);
+                long grand = 0; foreach (var it in items) { it.Size.Text = it.Files == 0 ? "空" : (Sys.Fmt(it.Bytes) + " / " + it.Files + " 个"); grand += it.Bytes; }
+                total.Text = "可清理总计 " + Sys.Fmt(grand);
             }, TaskScheduler.FromCurrentSynchronizationContext());
         }
 

@@ -444,8 +444,8 @@ namespace SwiftTune {
         /// <summary>
         /// Forwards Sw.Changed with this row as sender, so it fires on clicks but not on SetSilent.
         /// </summary>
-        public event EventHandler Changed { add { cg += value; } remove { cg -= value; } }
-        EventHandler cg;
+        public event EventHandler Changed { add { changed += value; } remove { changed -= value; } }
+        EventHandler changed;
         public TweakRow(Tweak t) {
             T = t; Height = 66; Fill = Theme.Card; Radius = 9;
             Margin = new Padding(0, 0, 0, 8);
@@ -459,7 +459,7 @@ namespace SwiftTune {
             Controls.Add(name); Controls.Add(desc); Controls.Add(Sw); Controls.Add(tag);
             Resize += (s, e) => LayoutRow();
             LayoutRow();
-            Sw.Changed += (s, e) => { if (cg != null) cg(this, EventArgs.Empty); };
+            Sw.Changed += (s, e) => { if (changed != null) changed(this, EventArgs.Empty); };
         }
         void LayoutRow() {
             // Right-aligned: the switch sits 66 px from the right and the tag 10 px left of it; at

@@ -34,17 +34,17 @@ namespace SwiftTune
             bar.Dock = DockStyle.Top;
             bar.Height = 56;
             bar.BackColor = Theme.Bg;
-            Button re = Ui.FlatButton("重新检测", null, null);
-            re.Width = 92;
-            re.Location = new Point(0, 6);
-            re.Click += delegate { Reload(); };
+            Button redo = Ui.FlatButton("重新检测", null, null);
+            redo.Width = 92;
+            redo.Location = new Point(0, 6);
+            redo.Click += delegate { Reload(); };
             info = new Label();
             info.Font = Theme.Small;
             info.ForeColor = Theme.Muted;
             info.BackColor = Theme.Bg;
             info.AutoSize = true;
             info.Location = new Point(104, 15);
-            bar.Controls.Add(re);
+            bar.Controls.Add(redo);
             bar.Controls.Add(info);
             stack.AddRow(bar, 56);
 
@@ -107,7 +107,7 @@ namespace SwiftTune
                     flow.Controls.Add(head);
                 }
                 EnvRow row = new EnvRow(t, owner);
-                row.Toggled += delegate(object s, EventArgs e) { Run((EnvRow)s); };
+                row.ActionClicked += delegate(object s, EventArgs e) { Run((EnvRow)s); };
                 if (yes == true)
                 {
                     row.SetState("已安装", Theme.Green);
@@ -433,7 +433,7 @@ namespace SwiftTune
     // 环境页的一行：运行库名字 + 简介 + 已装状态 + 安装/执行按钮
     internal class EnvRow : Card
     {
-        public event EventHandler Toggled;
+        public event EventHandler ActionClicked;
 
         public readonly EnvPage.Task T;
         private readonly Label name;
@@ -468,7 +468,7 @@ namespace SwiftTune
             act.Height = 32;
             act.Location = new Point(Width - 102, 17);
             act.Anchor = AnchorStyles.Top | AnchorStyles.Right;
-            act.Click += delegate(object s, EventArgs e) { if (Toggled != null) Toggled(this, EventArgs.Empty); };
+            act.Click += delegate(object s, EventArgs e) { if (ActionClicked != null) ActionClicked(this, EventArgs.Empty); };
 
             Controls.Add(name);
             Controls.Add(desc);

@@ -55,7 +55,7 @@ namespace SwiftTune
         int currentPage = -1;
 
         public OverviewPage Overview; public PowerPage Power; public StartupPage Startup;
-        public TweakPage Twk; public DriverPage Drivers; public SoftPage Softs; public EnvPage Env; public CleanPage Clean;
+        public TweakPage Tweaks; public DriverPage Drivers; public SoftPage Softs; public EnvPage Env; public CleanPage Clean;
 
         /// <summary>
         /// startPage must be between 0 and 7, because Switch indexes Titles and pages with it
@@ -133,12 +133,12 @@ namespace SwiftTune
             Overview = new OverviewPage(this);
             Power = new PowerPage(this);
             Startup = new StartupPage(this);
-            Twk = new TweakPage(this);
+            Tweaks = new TweakPage(this);
             Drivers = new DriverPage(this);
             Softs = new SoftPage(this);
             Env = new EnvPage(this);
             Clean = new CleanPage(this);
-            pages.Add(Overview); pages.Add(Power); pages.Add(Startup); pages.Add(Twk); pages.Add(Drivers); pages.Add(Softs); pages.Add(Env); pages.Add(Clean);
+            pages.Add(Overview); pages.Add(Power); pages.Add(Startup); pages.Add(Tweaks); pages.Add(Drivers); pages.Add(Softs); pages.Add(Env); pages.Add(Clean);
             // Every page starts hidden inside pageHost. Only Switch makes one visible, and pages
             // are never disposed while switching.
             foreach (var p in pages) { p.Dock = DockStyle.Fill; p.Visible = false; pageHost.Controls.Add(p); }
@@ -262,7 +262,7 @@ namespace SwiftTune
                 Cursor = Cursors.Default;
                 // The tweak page's controls are refreshed through SyncAll after the background
                 // changes finish.
-                Twk.SyncAll();
+                Tweaks.SyncAll();
                 SetStatus("一键优化完成，共应用 " + n + " 项。部分项目需重启或重启网卡后生效。");
             }, TaskScheduler.FromCurrentSynchronizationContext());
         }
@@ -277,7 +277,7 @@ namespace SwiftTune
                 // Non-recommended tweaks are left as they are.
                 foreach (Tweak t in Tweak.All) if (t.Recommended) { try { t.Set(false); } catch { } }
                 return true;
-            }).ContinueWith(prev => { Cursor = Cursors.Default; Twk.SyncAll(); SetStatus("已把推荐项还原为系统默认状态"); },
+            }).ContinueWith(prev => { Cursor = Cursors.Default; Tweaks.SyncAll(); SetStatus("已把推荐项还原为系统默认状态"); },
             TaskScheduler.FromCurrentSynchronizationContext());
         }
 

@@ -163,13 +163,13 @@ namespace SwiftTune
             info.Location = new Point(356, 15);
 
             // 各来源各有几项，分组标题上能看出来
-            var shown = new Dictionary<string, int>();
+            var counts = new Dictionary<string, int>();
             // Counts are taken over all items before filtering, so a header shows the total for
             // its source, not the number of matches.
             foreach (var it in items)
             {
-                if (!shown.ContainsKey(it.Source)) shown[it.Source] = 0;
-                shown[it.Source]++;
+                if (!counts.ContainsKey(it.Source)) counts[it.Source] = 0;
+                counts[it.Source]++;
             }
 
             string curGroup = null;
@@ -185,7 +185,7 @@ namespace SwiftTune
                 if (it.Source != curGroup)
                 {
                     curGroup = it.Source;
-                    flow.Controls.Add(MakeGroupHeader(it.Source, shown[it.Source]));
+                    flow.Controls.Add(MakeGroupHeader(it.Source, counts[it.Source]));
                 }
 
                 var row = new StartupRow(it);

@@ -589,7 +589,7 @@ namespace SwiftTune
         /// present, else the last non-empty line not starting with "[SC]". For lines "[SC] …
         /// FAILED", "", "message\r", it returns "message".
         /// </summary>
-        private static string FirstReason(string output)
+        private static string ScReason(string output)
         {
             if (string.IsNullOrEmpty(output)) return "";
             if (output.IndexOf(AccessDeniedCn, StringComparison.Ordinal) >= 0) return "系统拒绝修改该服务（受保护服务或权限不足）";
@@ -627,7 +627,7 @@ namespace SwiftTune
                 {
                     // The sc.exe output from the first attempt explains the failure; without a
                     // recognizable reason a generic registry-denied message is used.
-                    string reason = FirstReason(scOut);
+                    string reason = ScReason(scOut);
                     LastError = reason.Length > 0 ? reason : "注册表写入被拒绝";
                     return false;
                 }

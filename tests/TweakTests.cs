@@ -79,12 +79,12 @@ public class TweakTests
         {
             f.Show();
             TweakRow row = null;
-            foreach (TweakRow r in Rows(f.Twk)) if (r.T == t) row = r;
+            foreach (TweakRow r in Rows(f.Tweaks)) if (r.T == t) row = r;
             typeof(Control).GetMethod("OnClick", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(row.Sw, new object[] { System.EventArgs.Empty });   // a click only marks the row pending
             Application.DoEvents();
             Assert.IsTrue(row.Pending);
             Assert.IsFalse(t.Get());
-            f.Twk.Apply();
+            f.Tweaks.Apply();
             for (int i = 0; i < 100 && row.Pending; i++) { Application.DoEvents(); System.Threading.Thread.Sleep(50); }
             Assert.IsFalse(row.Pending);
             Assert.IsTrue(t.Get());
