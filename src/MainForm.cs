@@ -411,8 +411,7 @@ namespace SwiftTune
                 // the whole card.
                 int count = 0; foreach (Tweak t in Tweak.All) { try { if (t.Get()) count++; } catch { } }
                 vals[7].Text = count + " / " + Tweak.All.Count + " 项"; subs[7].Text = "推荐 " + RecommendedCount() + " 项可开启";
-                string rs = Sys.RamInfo();
-                vals[8].Text = rs; subs[8].Text = "物理内存模块";
+                vals[8].Text = Sys.RamInfo(); subs[8].Text = "物理内存模块";
             }
             // 卡片宽度变化也要重算字号，避免被裁断
             for (int i = 0; i < vals.Length; i++)

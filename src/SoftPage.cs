@@ -454,8 +454,7 @@ namespace SwiftTune
                 subTxt = "未检测到安装记录  ·  " + e.Note;
                 subCol = Theme.Muted;
             }
-            sub = L("", Theme.Small, subCol);
-            sub.Text = subTxt;
+            sub = L(subTxt, Theme.Small, subCol);
             // Fixed size with an ellipsis, so long notes are cut off instead of running under the
             // button.
             sub.AutoSize = false;

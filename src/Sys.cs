@@ -186,8 +186,7 @@ namespace SwiftTune
             // admin.
             try
             {
-                var id = WindowsIdentity.GetCurrent();
-                return new WindowsPrincipal(id).IsInRole(WindowsBuiltInRole.Administrator);
+                return new WindowsPrincipal(WindowsIdentity.GetCurrent()).IsInRole(WindowsBuiltInRole.Administrator);
             }
             catch { return false; }
         }
@@ -202,7 +201,7 @@ namespace SwiftTune
             {
                 string log = Path.Combine(Path.GetTempPath(), "SwiftTune.log");
                 File.AppendAllText(log,
-                    DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "  " + msg + "\r\n", System.Text.Encoding.UTF8);
+                    DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "  " + msg + "\r\n", Encoding.UTF8);
             }
             catch { }
         }
@@ -273,7 +272,7 @@ namespace SwiftTune
             }
             // The failure text includes powercfg's trimmed output when there is any; otherwise it
             // suggests a policy block or unsupported hardware.
-            string detail = (outStr == null ? "" : outStr.Trim());
+            string detail = outStr == null ? "" : outStr.Trim();
             LastError = "powercfg " + (enable ? "/h on" : "/h off") + " 未生效（HibernateEnabled 未改变）"
                 + (detail.Length > 0 ? "：" + detail : "；可能是系统策略禁用休眠，或该机型不支持休眠");
             Log("休眠设置失败: " + LastError);
@@ -394,8 +393,7 @@ namespace SwiftTune
                         // Elements scrolled out of view may be virtualized, so an offscreen switch
                         // is scrolled into view first; errors here are ignored and the toggle is
                         // still tried.
-                        AutomationElement.AutomationElementInformation elInfo = el.Current;
-                        if (elInfo.IsOffscreen)
+                        if (el.Current.IsOffscreen)
                         {
                             ScrollItemPattern si = (ScrollItemPattern)el.GetCurrentPattern(ScrollItemPattern.Pattern);
                             si.ScrollIntoView();
@@ -552,8 +550,7 @@ namespace SwiftTune
             // value both count as success.
             try
             {
-                RegistryKey root = Root(hive);
-                using (var key = root.OpenSubKey(path, true))
+                using (var key = Root(hive).OpenSubKey(path, true))
                 {
                     if (key == null) return true;        // 键不存在 = 已是默认
                     key.DeleteValue(name, false);
@@ -729,8 +726,7 @@ namespace SwiftTune
             string os = "Windows";
             try
             {
-                var ci = new Microsoft.VisualBasic.Devices.ComputerInfo();
-                os = ci.OSFullName;
+                os = new ComputerInfo().OSFullName;
             }
             catch { }
             // Strips the "Microsoft " prefix from the full OS name and appends DisplayVersion, or
@@ -781,7 +777,7 @@ namespace SwiftTune
                 if (type == 26) tp = "DDR4 ";
                 else if (type == 34) tp = "DDR5 ";
                 else if (type == 24) tp = "DDR3 ";
-                    string speed = maxSpeed > 0 ? maxSpeed + "" : "";
+                string speed = maxSpeed > 0 ? maxSpeed + "" : "";
                 // The total is divided down to whole GB, dropping any remainder: two 8 GB DDR5
                 // modules at 4800 give "DDR5 4800  16GB ×2".
                 ramCache = tp + speed + "  " + (total / (1024L * 1024 * 1024)) + "GB ×" + count;
