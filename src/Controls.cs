@@ -147,7 +147,7 @@ namespace SwiftTune {
             int th = Math.Max(36, (int)(ClientSize.Height / (double)(maxOff + ClientSize.Height) * trackH));
             int ty = 4 + (int)(off / (double)maxOff * (trackH - th));
             // The thumb is 5 px wide and sits inside the BarW strip.
-            var r = new Rectangle(ClientSize.Width - 6, ty, 5, th);
+            var r = new Rectangle(ClientSize.Width - BarW, ty, 5, th);
             using (var p = Ui.Round(r, 2))
             using (var br = new SolidBrush(drag ? Theme.Muted : Theme.Line))
                 e.Graphics.FillPath(br, p);
@@ -157,7 +157,7 @@ namespace SwiftTune {
             if (maxOff <= 0) return;
             // A press anywhere within 10 px of the right edge starts a drag, not only a press on
             // the thumb.
-            if (e.X >= ClientSize.Width - 6 - 4) { drag = true; dragY = e.Y; dragOff = off; Invalidate(); }
+            if (e.X >= ClientSize.Width - BarW - 4) { drag = true; dragY = e.Y; dragOff = off; Invalidate(); }
         }
         protected override void OnMouseMove(MouseEventArgs e) {
             base.OnMouseMove(e);

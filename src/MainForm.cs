@@ -325,7 +325,7 @@ namespace SwiftTune
             TableLayoutPanel grid = new TableLayoutPanel { Dock = DockStyle.Top, Height = 344, ColumnCount = 3, RowCount = 3, BackColor = Theme.Bg };
             for (int c = 0; c < 3; c++) grid.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 33.34f));
             for (int r = 0; r < 3; r++) grid.RowStyles.Add(new RowStyle(SizeType.Percent, 33.3f));
-            for (int i = 0; i < 9; i++)
+            for (int i = 0; i < titles.Length; i++)
             {
                 // Inner edges get a 7 px gap, and the outer edges of the grid get none. For
                 // example, card 0 gets (0,0,7,0), card 4 in the middle gets (7,7,7,0), and card 8
