@@ -108,25 +108,6 @@ namespace SwiftTune
                     // Sums Sys.DirSize over every path, and the out parameter adds that path's
                     // file count.
                     foreach (string p in it.Paths) { int n; b += Sys.DirSize(p, out n); f += n; }
-                    // These two categories are matched by their display names from Add, so
-                    // renaming a card changes which branch it takes.
-                    if (it.Name == "缩略图与图标缓存" || it.Name == "DirectX 着色器缓存") {
-                        long b2 = 0; int f2 = 0;
-                        try {
-                            // Both categories count every file, as Clean deletes them all.
-                            string[] kinds = new string[] { "*" };
-                            foreach (string k in kinds) {
-                                if (it.Paths.Length == 0) break;
-                                DirectoryInfo dir = new DirectoryInfo(it.Paths[0]);
-                                // Only the first path is enumerated, recursively; an unreadable
-                                // file is skipped and any enumeration error leaves the partial
-                                // totals.
-                                foreach (var file in dir.EnumerateFiles(k, SearchOption.AllDirectories)) { try { b2 += file.Length; f2++; } catch {} }
-                            }
-                        } catch {}
-                        // Replaces the DirSize result with the recursive count from this branch.
-                        b = b2; f = f2;
-                    }
                     it.Bytes = b; it.Files = f;
                 }
             }).ContinueWith(delegate(Task t) { analyzing = false;
